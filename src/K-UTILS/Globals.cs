@@ -1,0 +1,9 @@
+namespace Syvabex.K_Lib
+{
+    public enum Verbosity
+    {
+        Silent,
+        Normal,
+        Verbose
+    }
+}
