@@ -9,6 +9,7 @@ namespace K_Utils.K_Tree.Tests
 {
     // Runs the built k-tree as a user does, on a tree of known sizes. Each directory counts 1 byte
     // beside its files, so: root 2 MB + 1, big 11 MB + 1, mid 20,278 + 1 + small's 201 = exactly 20 KB.
+    // "locked" can't be read and counts its 1 byte.
     public class ProgramTests : IDisposable
     {
         private static readonly string KTreeDll = typeof( Syvabex.K_Lib.IO.K_Directory ).Assembly.Location;
@@ -22,17 +23,20 @@ namespace K_Utils.K_Tree.Tests
             MakeFile( "big/big.bin", 11 * 1024 * 1024 );
             MakeFile( "mid/mid.bin", 20278 );
             MakeFile( "mid/small/small.bin", 200 );
+            Directory.CreateDirectory( Path.Combine( root, "locked" ), UnixFileMode.None );
             listing = new[]
             {
                 "      13 MB " + root,
                 "      11 MB " + Path.Combine( root, "big" ),
                 "      20 KB " + Path.Combine( root, "mid" ),
                 "     201 bytes " + Path.Combine( root, "mid", "small" ),
+                "       1 bytes " + Path.Combine( root, "locked" ),
             };
         }
 
         public void Dispose()
         {
+            File.SetUnixFileMode( Path.Combine( root, "locked" ), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute );
             Directory.Delete( root, true );
         }
 
@@ -46,6 +50,13 @@ namespace K_Utils.K_Tree.Tests
         private static string[] Run( params string[] args )
         {
             var start = new ProcessStartInfo( "dotnet" ) { RedirectStandardOutput = true };
+            if (Environment.IsPrivilegedProcess)
+            {
+                // Root may read any directory: drop that right, as "locked" is unreadable to a user.
+                start.FileName = "setpriv";
+                start.ArgumentList.Add( "--bounding-set=-dac_override,-dac_read_search" );
+                start.ArgumentList.Add( "dotnet" );
+            }
             start.ArgumentList.Add( KTreeDll );
             foreach (var arg in args) start.ArgumentList.Add( arg );
             using (var process = Process.Start( start ))
@@ -114,7 +125,7 @@ namespace K_Utils.K_Tree.Tests
                 process.StandardInput.Flush();
                 Assert.True( process.WaitForExit( 30000 ), "k-tree -w did not exit after a key" );
                 var text = await output;
-                Assert.Contains( listing[3] + "\r\nPress any key...", text );
+                Assert.Contains( listing[4] + "\r\nPress any key...", text );
                 Assert.Equal( 0, process.ExitCode );
             }
         }

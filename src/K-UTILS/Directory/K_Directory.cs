@@ -7,6 +7,7 @@ namespace Syvabex.K_Lib.IO
     public class K_Directory : IComparable<K_Directory>
     {
         private static DateTime lastOutput = DateTime.MinValue;
+        private static readonly EnumerationOptions readableOnly = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 };
 
         private readonly DirectoryInfo directoryInfo;
 
@@ -68,7 +69,7 @@ namespace Syvabex.K_Lib.IO
         {
             if (K_Lib.Verbosity == Verbosity.Verbose && AllowOutput()) Console.WriteLine( "Computing " + directoryInfo.FullName );
             var size = 1L;
-            var files = directoryInfo.GetFiles();
+            var files = directoryInfo.GetFiles( "*", readableOnly );
             for (var i = 0; i < files.Length; i++)
                 size += files[i].Length;
             return size;
@@ -87,7 +88,7 @@ namespace Syvabex.K_Lib.IO
             if (K_Lib.Verbosity == Verbosity.Verbose && AllowOutput()) Console.WriteLine( "Reading " + directoryInfo.FullName );
             children = new List<K_Directory>();
             children.Add( this );
-            var directories = directoryInfo.GetDirectories();
+            var directories = directoryInfo.GetDirectories( "*", readableOnly );
             for (var i = 0; i < directories.Length; i++)
                 children.AddRange( new K_Directory( directories[i] ).Children );
         }
