@@ -9,7 +9,7 @@ namespace K_Utils.K_Tree.Tests
 {
     // Runs the built k-tree as a user does, on a tree of known sizes. Each directory counts 1 byte
     // beside its files, so: root 2 MB + 1, big 11 MB + 1, mid 20,278 + 1 + small's 201 = exactly 20 KB.
-    // "locked" can't be read and counts its 1 byte.
+    // "locked" can't be read and counts its 1 byte; "mid/up" links back to root and is not followed.
     public class ProgramTests : IDisposable
     {
         private static readonly string KTreeDll = typeof( Syvabex.K_Lib.IO.K_Directory ).Assembly.Location;
@@ -24,6 +24,7 @@ namespace K_Utils.K_Tree.Tests
             MakeFile( "mid/mid.bin", 20278 );
             MakeFile( "mid/small/small.bin", 200 );
             Directory.CreateDirectory( Path.Combine( root, "locked" ), UnixFileMode.None );
+            Directory.CreateSymbolicLink( Path.Combine( root, "mid", "up" ), root );
             listing = new[]
             {
                 "      13 MB " + root,

@@ -8,6 +8,7 @@ namespace Syvabex.K_Lib.IO
     {
         private static DateTime lastOutput = DateTime.MinValue;
         private static readonly EnumerationOptions readableOnly = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 };
+        private static readonly EnumerationOptions readableNoLinks = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint };
 
         private readonly DirectoryInfo directoryInfo;
 
@@ -88,7 +89,7 @@ namespace Syvabex.K_Lib.IO
             if (K_Lib.Verbosity == Verbosity.Verbose && AllowOutput()) Console.WriteLine( "Reading " + directoryInfo.FullName );
             children = new List<K_Directory>();
             children.Add( this );
-            var directories = directoryInfo.GetDirectories( "*", readableOnly );
+            var directories = directoryInfo.GetDirectories( "*", readableNoLinks );
             for (var i = 0; i < directories.Length; i++)
                 children.AddRange( new K_Directory( directories[i] ).Children );
         }
