@@ -59,9 +59,7 @@ namespace Syvabex.K_Lib.IO
         private static bool AllowOutput()
         {
             var now = DateTime.Now;
-            var span = now - lastOutput;
-            var millis = span.TotalMilliseconds;
-            if (millis < 500) return false;
+            if ((now - lastOutput).TotalMilliseconds < 500) return false;
             lastOutput = now;
             return true;
         }
